@@ -73,14 +73,15 @@ namespace Playproof.VdjHelper {
         }
 
         private void ShowAll() {
+            List<string> databases = Files.Candidates(null);
             targetList.Items.Clear();
             if (changeFile != null) {
-                targets = Files.Locate(changeFile, Files.Candidates(null));
+                targets = Files.Locate(changeFile, databases);
                 foreach (Target target in targets)
                     targetList.Items.Add(new ListViewItem(new[] { StateWords[(int)target.State], target.Path ?? "" }));
             }
             backupList.Items.Clear();
-            foreach (string database in Files.Candidates(null))
+            foreach (string database in databases)
                 foreach (FileInfo backup in Files.Backups(Path.GetDirectoryName(database))) {
                     ListViewItem item = new ListViewItem(new[] { backup.DirectoryName, backup.Name, backup.CreationTime.ToString() });
                     item.Tag = backup;
