@@ -82,7 +82,7 @@ namespace Playproof.VdjHelper {
 
         public static List<Target> Locate(ChangeFile cf, List<string> candidates) {
             Dictionary<string, string> sha = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            System.Func<string, string> hash = delegate(string path) {
+            Func<string, string> hash = delegate(string path) {
                 string value;
                 if (!sha.TryGetValue(path, out value)) {
                     value = Sha256File(path);
